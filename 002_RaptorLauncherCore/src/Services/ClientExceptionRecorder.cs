@@ -27,6 +27,8 @@ public static class ClientExceptionRecorder
 
     public static bool IsRunning { get; private set; }
 
+    public static bool HasRecorded(Exception exception) => Recorded.TryGetValue(exception, out _);
+
     public static void Start()
     {
         lock (Gate)

@@ -25,7 +25,8 @@ public sealed class ClientReportService
     private readonly Dictionary<ClientReportType, LinkedList<ReportRecord>> _records = new()
     {
         [ClientReportType.Exception] = [],
-        [ClientReportType.UI] = []
+        [ClientReportType.UI] = [],
+        [ClientReportType.ClickUiMapped] = []
     };
     private readonly Dictionary<ReportKey, LinkedList<ReportRecord>> _pool = [];
     private readonly HashSet<ReportKey> _exceptionSeen = [];
@@ -84,6 +85,12 @@ public sealed class ClientReportService
         // 100020003. A part that does not parse counts as 0, and overflow yields -1.
         try { foreach (string part in parts) { int.TryParse(part, out int piece); value = checked((value * 10000) + piece); } return value; }
         catch (OverflowException) { return -1; }
+    }
+
+    public void ReportException(string message, Exception? exception = null)
+    {
+        if (exception != null)
+            Report(ClientReportType.Exception, exception.ToString());
     }
 
     public void Report(ClientReportType type, string? stringData2 = null, long count = 1, long? startTime = null, long? endTime = null)
@@ -175,7 +182,7 @@ public sealed class ClientReportService
             }
 
             CgiResponse<Empty> response = await _cgi.PostAsync(CID.LOGGER_REQ_CLIENT_REPORT, request, Empty.Parser,
-                accessToken, ct, useAcceptMime: true, beforeSend: BeforeSendAsync).ConfigureAwait(false);
+                accessToken, ct, beforeSend: BeforeSendAsync).ConfigureAwait(false);
             if (response.HttpStatus != (int)HttpStatusCode.OK) throw new HttpRequestException($"Client report HTTP {response.HttpStatus}");
 
             lock (_gate)

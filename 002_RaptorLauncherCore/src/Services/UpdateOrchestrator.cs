@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.RegularExpressions;
-using Raptor.Launcher.Core.Constants;
 using Raptor.Launcher.Core.Models;
 using Raptor.Launcher.Core.Models.Auth;
 using Raptor.Launcher.Core.Services.Auth;

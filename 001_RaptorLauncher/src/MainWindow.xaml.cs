@@ -20,7 +20,6 @@ using Raptor.Launcher.Core.Gen.Proto;
 using Raptor.Launcher.Core.Models;
 using Raptor.Launcher.Core.Models.Auth;
 using Raptor.Launcher.Core.Services;
-using Raptor.Launcher.Core.Services.Announce;
 using Raptor.Launcher.Core.Services.Auth;
 
 namespace Raptor.Launcher
@@ -308,7 +307,7 @@ namespace Raptor.Launcher
         private string FormatWebViewInitError(Exception ex)
         {
             var detailed = _app.Log.DetailedEnabled;
-            const LauncherErrorCode code = LauncherErrorCode.WebView2InitFailed;
+            const LauncherErrorCode code = LauncherErrorCode.WebViewInitFailed;
             var logPathLine = detailed
                 ? "\n\n日志: " + _app.Log.LogFilePath
                 : null;
@@ -1536,7 +1535,7 @@ namespace Raptor.Launcher
         private string IdleOrReadyStatusText(string whenNotRunning)
         {
             return IsGameProcessRunning()
-                ? LauncherStatusCatalog.Format(LauncherStatusCode.GameRunning)
+                ? LauncherStatusCatalog.Format(LauncherStatusCode.GameAlreadyRunning)
                 : whenNotRunning;
         }
 
@@ -1563,11 +1562,11 @@ namespace Raptor.Launcher
                     _ = TryAutoLoginAfterGameExitAsync();
                 }
 
-                PostReadyKeepProgress(LauncherStatusCatalog.Format(LauncherStatusCode.Ready));
+                PostReadyKeepProgress(LauncherStatusCatalog.Format(LauncherStatusCode.UpToDateCanPlay));
             }
             else if (running && !_busy)
             {
-                PostReadyKeepProgress(LauncherStatusCatalog.Format(LauncherStatusCode.GameRunning));
+                PostReadyKeepProgress(LauncherStatusCatalog.Format(LauncherStatusCode.GameAlreadyRunning));
                 if (!_app.Auth.IsLoggedIn && _homeReady)
                 {
                     RequestSessionFromGameIfDue(force: true);
@@ -1699,7 +1698,7 @@ namespace Raptor.Launcher
             {
                 Stage = UpdateStage.Idle,
                 Percent = 0,
-                Text = IdleOrReadyStatusText(LauncherStatusCatalog.Format(LauncherStatusCode.Welcome)),
+                Text = IdleOrReadyStatusText(LauncherStatusCatalog.Format(LauncherStatusCode.WelcomePleaseCheck)),
                 LocalGameVersion = ConfigService.ReadTextFileOrDefault(_app.Paths.GameVersionFile),
                 NeedsUpdate = false,
                 NeedsLauncherUpdate = false
@@ -1780,7 +1779,7 @@ namespace Raptor.Launcher
                     {
                         Stage = UpdateStage.Downloading,
                         Percent = 100,
-                        Text = LauncherStatusCatalog.Format(LauncherStatusCode.LauncherUpdatedRestart),
+                        Text = LauncherStatusCatalog.Format(LauncherStatusCode.InstallerStarted),
                         NeedsLauncherUpdate = true,
                         LauncherLatestVersion = _lastCheck.LauncherLatestVersion
                     });
@@ -1792,7 +1791,7 @@ namespace Raptor.Launcher
                 if (_lastCheck.NeedsGameUpdate || _lastCheck.NeedsPatchUpdate)
                 {
                     await _app.Orchestrator.UpdateAsync(_lastCheck, progress, _cts.Token);
-                    _lastCheck = await _app.Orchestrator.CheckAsync(null, _cts.Token, fastMode: false);
+                    _lastCheck = await _app.Orchestrator.CheckAsync(null, _cts.Token, honorGameForce: false);
                     PostCms(_lastCheck.Remote);
                 }
 
@@ -1802,7 +1801,7 @@ namespace Raptor.Launcher
                     {
                         Stage = UpdateStage.Ready,
                         Percent = 100,
-                        Text = IdleOrReadyStatusText(LauncherStatusCatalog.Format(LauncherStatusCode.Ready)),
+                        Text = IdleOrReadyStatusText(LauncherStatusCatalog.Format(LauncherStatusCode.UpToDateCanPlay)),
                         LocalGameVersion = _lastCheck.LocalGameVersion,
                         RemoteGameVersion = _lastCheck.GameVersion,
                         LocalPatchVersion = _lastCheck.LocalPatchVersion,
@@ -1819,7 +1818,7 @@ namespace Raptor.Launcher
                     {
                         Stage = UpdateStage.Idle,
                         Percent = 0,
-                        Text = LauncherStatusCatalog.Format(LauncherStatusCode.PressStartToUpdate),
+                        Text = LauncherStatusCatalog.Format(LauncherStatusCode.UpdateAvailable),
                         LocalGameVersion = _lastCheck.LocalGameVersion,
                         RemoteGameVersion = _lastCheck.GameVersion,
                         LocalPatchVersion = _lastCheck.LocalPatchVersion,
@@ -1838,7 +1837,7 @@ namespace Raptor.Launcher
                 PostProgress(new UpdateProgress
                 {
                     Stage = UpdateStage.Error,
-                    Text = LauncherErrorCatalog.Format(LauncherErrorCode.CheckUpdateFailed),
+                    Text = LauncherErrorCatalog.Format(LauncherErrorCode.CheckFailed),
                     Error = UpdateOrchestrator.FormatError(ex)
                 });
                 return false;
@@ -2008,7 +2007,7 @@ namespace Raptor.Launcher
                     _app.Log.Info("UI.StartGame refused: already running");
                     _app.GameProcess.TryActivateRunningGame(exePath);
                     PostGameRunning(true);
-                    PostReadyKeepProgress(LauncherStatusCatalog.Format(LauncherStatusCode.GameRunning));
+                    PostReadyKeepProgress(LauncherStatusCatalog.Format(LauncherStatusCode.GameAlreadyRunning));
                     return;
                 }
 
@@ -2038,24 +2037,24 @@ namespace Raptor.Launcher
                 _app.Auth.StopTokenMaintenance();
                 _app.Orchestrator.Launch(_lastCheck?.Remote, launchSession);
                 PostGameRunning(true);
-                PostReadyKeepProgress(LauncherStatusCatalog.Format(LauncherStatusCode.GameRunning));
+                PostReadyKeepProgress(LauncherStatusCatalog.Format(LauncherStatusCode.GameAlreadyRunning));
             }
             catch (Exception ex)
             {
                 _app.Log.Error("UI.StartGame failed", ex);
-                if (ex.Data["LauncherErrorCode"] is int code && code == (int)LauncherErrorCode.GameProcessRunning)
+                if (ex.Data["LauncherErrorCode"] is int code && code == (int)LauncherErrorCode.GameStillRunning)
                 {
                     var exePath = ResolveGameExePath();
                     _app.GameProcess.TryActivateRunningGame(exePath);
                     PostGameRunning(true);
-                    PostReadyKeepProgress(LauncherStatusCatalog.Format(LauncherStatusCode.GameRunning));
+                    PostReadyKeepProgress(LauncherStatusCatalog.Format(LauncherStatusCode.GameAlreadyRunning));
                     return;
                 }
 
                 PostProgress(new UpdateProgress
                 {
                     Stage = UpdateStage.Error,
-                    Text = LauncherErrorCatalog.Format(LauncherErrorCode.StartGameFailed),
+                    Text = LauncherErrorCatalog.Format(LauncherErrorCode.LaunchFailed),
                     Error = UpdateOrchestrator.FormatError(ex)
                 });
             }
@@ -2077,7 +2076,7 @@ namespace Raptor.Launcher
             if (!_app.GameProcess.IsGameRunning(exePath))
             {
                 PostGameRunning(false);
-                PostReadyKeepProgress(LauncherStatusCatalog.Format(LauncherStatusCode.Ready));
+                PostReadyKeepProgress(LauncherStatusCatalog.Format(LauncherStatusCode.UpToDateCanPlay));
                 return;
             }
 
@@ -2094,7 +2093,7 @@ namespace Raptor.Launcher
             {
                 _app.Log.Info("UI.StopGame user cancelled");
                 PostGameRunning(true);
-                PostReadyKeepProgress(LauncherStatusCatalog.Format(LauncherStatusCode.GameRunning));
+                PostReadyKeepProgress(LauncherStatusCatalog.Format(LauncherStatusCode.GameAlreadyRunning));
                 return;
             }
 
@@ -2109,7 +2108,7 @@ namespace Raptor.Launcher
                 if (!_app.GameProcess.IsGameRunning(exePath))
                 {
                     PostGameRunning(false);
-                    PostReadyKeepProgress(LauncherStatusCatalog.Format(LauncherStatusCode.Ready));
+                    PostReadyKeepProgress(LauncherStatusCatalog.Format(LauncherStatusCode.UpToDateCanPlay));
                     return;
                 }
 
@@ -2117,7 +2116,7 @@ namespace Raptor.Launcher
                 var progress = new Progress<UpdateProgress>(PostProgress);
                 await _app.GameProcess.CloseOrKillGameAsync(exePath, progress, _cts.Token).ConfigureAwait(true);
                 PostGameRunning(false);
-                PostReadyKeepProgress(LauncherStatusCatalog.Format(LauncherStatusCode.Ready));
+                PostReadyKeepProgress(LauncherStatusCatalog.Format(LauncherStatusCode.UpToDateCanPlay));
             }
             catch (Exception ex)
             {
@@ -2126,7 +2125,7 @@ namespace Raptor.Launcher
                 PostProgress(new UpdateProgress
                 {
                     Stage = UpdateStage.Error,
-                    Text = LauncherStatusCatalog.Format(LauncherStatusCode.GameRunning),
+                    Text = LauncherStatusCatalog.Format(LauncherStatusCode.GameAlreadyRunning),
                     Error = UpdateOrchestrator.FormatError(ex)
                 });
             }

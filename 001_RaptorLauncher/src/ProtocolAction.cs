@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 using Raptor.Launcher.Core.Models;
 
 namespace Raptor.Launcher;
@@ -86,6 +87,16 @@ public readonly record struct ProtocolAction(
                 var value = arg[9..].Trim();
                 if (Allowed.Contains(value)) action = value.ToLowerInvariant();
                 continue;
+            }
+
+            // Uri rejects '=' in a host (and lower-cases hosts), so the "raptor://signature=xxx" form
+            // is read from the raw text; the rest of the link is parsed below with host "signature".
+            var sigHost = Regex.Match(arg, @"^(\w+)://signature=([^/?#]*)", RegexOptions.IgnoreCase);
+            if (sigHost.Success && Schemes.Contains(sigHost.Groups[1].Value))
+            {
+                signature = Uri.UnescapeDataString(sigHost.Groups[2].Value);
+                if (action is null) action = "update";
+                arg = sigHost.Groups[1].Value + "://signature" + arg[sigHost.Length..];
             }
 
             // -- 协议形式（raptor:// / 裸 scheme://）--

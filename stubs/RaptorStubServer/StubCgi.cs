@@ -104,7 +104,7 @@ internal sealed class StubCgi(StubState state, string storageDir, Func<string> b
         if (state.RequireSms)
         {
             phone = state.HasSms(req.Account, req.Vertifycode) ? req.Account
-                : _registerSms.FirstOrDefault(p => p.Value == (req.Password, name) && state.HasSms(p.Key, req.Vertifycode)).Key;
+                : _registerSms.FirstOrDefault(p => p.Value == (req.Password, req.Name) && state.HasSms(p.Key, req.Vertifycode)).Key;
             if (string.IsNullOrEmpty(phone)) return new Cpb_LoginResp { Result = 44 };
             if (state.FindByPhone(phone) is not null) return new Cpb_LoginResp { Result = 52 };
         }
@@ -191,7 +191,7 @@ internal sealed class StubCgi(StubState state, string storageDir, Func<string> b
         if (code != 0) return new GM_Phone_SendMsgResp { Result = code };
 
         if (req.SendMsgType == 1 && req.IsBinding == 0)
-            _registerSms[phone] = (req.Password ?? "", string.IsNullOrEmpty(req.Name) ? phone : req.Name);
+            _registerSms[phone] = (req.Password, req.Name);
         state.SendSms(phone);
         return new GM_Phone_SendMsgResp { Result = 0 };
     }
@@ -302,11 +302,17 @@ internal sealed class StubCgi(StubState state, string storageDir, Func<string> b
         }
     }
 
-    /// <summary>0 once scanned, 82 while waiting for the scan, 83 for an unknown or stale ticket.</summary>
+    /// <summary>
+    /// 82 while waiting for the scan, 83 for an unknown or stale ticket; once scanned 0, or 81 when
+    /// a register ticket's WeChat already has an account, 13 when a login ticket's has none
+    /// (purpose 1 = register, 2 = login).
+    /// </summary>
     private int WxPoll(string? ticket)
     {
         if (!state.WxTickets.TryGetValue(ticket ?? "", out var t) || DateTimeOffset.UtcNow - t.IssuedAt > WxTicketLifetime) return 83;
-        return t.ScannedWxId is null ? 82 : 0;
+        if (t.ScannedWxId is null) return 82;
+        var registered = state.Accounts.Values.Any(a => a.WxId == t.ScannedWxId);
+        return t.Purpose == 1 && registered ? 81 : t.Purpose == 2 && !registered ? 13 : 0;
     }
 
     /// <summary>The WeChat identity of a scanned ticket, used up; else null with the poll code.</summary>

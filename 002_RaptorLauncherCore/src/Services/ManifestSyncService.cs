@@ -444,7 +444,7 @@ public sealed class ManifestSyncService
                     Stage = progressStage,
                     Percent = Math.Min(99.9, n * 100.0 / total),
                     Text = LauncherStatusCatalog.Format(
-                        stage == UpdateStage.Patch ? LauncherStatusCode.ScanPatchResources : LauncherStatusCode.ScanGamePackage,
+                        stage == UpdateStage.Patch ? LauncherStatusCode.VerifyingPatchFiles : LauncherStatusCode.VerifyingGameFiles,
                         n,
                         total)
                 });

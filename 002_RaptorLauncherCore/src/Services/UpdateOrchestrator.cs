@@ -487,7 +487,7 @@ public sealed class UpdateOrchestrator
                     progress,
                     UpdateStage.Game,
                     ct,
-                    preserveLocalPrefixes: gamePreserveRoots)
+                    preserveRelativePrefixes: gamePreserveRoots)
                 .ConfigureAwait(false);
 
             ConfigService.WriteTextFile(_paths.GameVersionFile, gameVersion);

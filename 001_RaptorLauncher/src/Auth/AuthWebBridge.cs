@@ -247,12 +247,6 @@ public sealed class AuthWebBridge
         StopWxPoll();
         var purpose = Enum.TryParse<WxAuthPurpose>(Str(root, "purpose"), true, out var p) ? p : WxAuthPurpose.Register;
         var session = await _app.Auth.Wx.StartSessionAsync(purpose).ConfigureAwait(true);
-        if (string.IsNullOrWhiteSpace(session.Token))
-        {
-            post(new { type = "wxStartSessionResult", success = false, code = 80, message = AuthErrorCatalog.Format(80) });
-            return;
-        }
-
         LastWxRedirectUri = ReadRedirectUri(session.AuthUrl);
         post(new { type = "wxStartSessionResult", success = true, code = 0, message = "", wxToken = session.Token, authUrl = session.AuthUrl });
 

@@ -5,7 +5,9 @@ namespace Raptor.Launcher.Core.Services.Auth;
 
 /// <summary>
 /// 启动器与游戏之间的会话同步文件（启动器 Local 目录）：启动器写 auth.session-request 请求会话，
-/// 游戏把当前会话写入 auth.game-session（token、--launcher-profile 同格式的资料、可选签名）。
+/// 运行中的游戏经令牌管道（GameTokenIpcServer 的 updateToken，带资料）回复；游戏留下的
+/// auth.game-session（token、--launcher-profile 同格式的资料、可选签名）只在启动器启动时
+/// 由 AuthService.LoadSession → AuthSessionStore.TryImportGameLoginData 读取。
 /// </summary>
 public static class GameSessionFileSync
 {

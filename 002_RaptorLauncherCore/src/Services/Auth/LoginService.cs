@@ -21,10 +21,13 @@ public sealed class LoginService
         _log = log;
     }
 
-    public async Task<AuthResult> LoginAsync(LoginRequest request, CancellationToken ct = default)
-    {
+    public Task<AuthResult> LoginAsync(LoginRequest request, CancellationToken ct = default)
         // The builder fills the common login fields from the account and password.
-        var req = _builder.Build(request.Account, request.Password);
+        => SendAsync(_builder.Build(request.Account, request.Password), "LoginResp", ct);
+
+    /// <summary>Posts a built login request (WeChatLoginProvider sends its WxToken login here too).</summary>
+    internal async Task<AuthResult> SendAsync(Cpb_LoginReq req, string logLabel, CancellationToken ct)
+    {
         var resp = await _cgi.PostAsync<Cpb_LoginReq, Cpb_LoginResp>(
             CID.CENTER_REQ_LOGIN_REQUEST,
             req,
@@ -32,7 +35,7 @@ public sealed class LoginService
             ct: ct).ConfigureAwait(false);
         // Logs only on success, so failed attempts leave no response log.
         if (resp.Body.Result == 0)
-            _log?.Info("LoginResp " + AuthSessionMapper.FormatLoginRespForLog(resp.Body));
+            _log?.Info(logLabel + " " + AuthSessionMapper.FormatLoginRespForLog(resp.Body));
         // The mapper turns both success and failure into an AuthResult.
         return AuthSessionMapper.FromLoginRespResult(resp.Body);
     }

@@ -33,12 +33,14 @@ public sealed class WeChatLoginProvider : IWeChatLoginProvider
     private readonly CgiClient _cgi;
     private readonly LoginRequestBuilder _builder;
     private readonly FileLogger? _log;
+    private readonly LoginService _login;
 
     public WeChatLoginProvider(CgiClient cgi, LoginRequestBuilder builder, FileLogger? log = null)
     {
         _cgi = cgi;
         _builder = builder;
         _log = log;
+        _login = new LoginService(cgi, builder, log);
     }
 
     /// <summary>
@@ -102,14 +104,6 @@ public sealed class WeChatLoginProvider : IWeChatLoginProvider
             return new AuthResult { Success = false, Message = "请先扫码" };
         }
 
-        var req = _builder.Build("", "", null, m => m.WxToken = wxToken.Trim());
-        var resp = await _cgi.PostAsync<Cpb_LoginReq, Cpb_LoginResp>(
-            CID.CENTER_REQ_LOGIN_REQUEST,
-            req,
-            Cpb_LoginResp.Parser,
-            ct: ct).ConfigureAwait(false);
-        if (resp.Body.Result == 0)
-            _log?.Info("WxLoginResp " + AuthSessionMapper.FormatLoginRespForLog(resp.Body));
-        return AuthSessionMapper.FromLoginRespResult(resp.Body);
+        return await _login.SendAsync(_builder.Build("", "", null, m => m.WxToken = wxToken.Trim()), "WxLoginResp", ct).ConfigureAwait(false);
     }
 }

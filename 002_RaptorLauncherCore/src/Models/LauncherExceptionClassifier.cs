@@ -25,12 +25,11 @@ public static class LauncherExceptionClassifier {
 
         if (ex is AggregateException agg) {
             // Flatten unwraps nested aggregates; the first inner that classifies wins, so inner
-            // order sets the result.
+            // order sets the result. When none does, the aggregate's own tag is read below.
             foreach (var inner in agg.Flatten().InnerExceptions) {
                 var c = Classify(inner);
                 if (c.HasValue) return c;
             }
-            return null;
         }
 
         // Walks the InnerException chain; the outermost tagged or recognizable exception decides

@@ -194,7 +194,7 @@ public sealed class LocalSettings {
         if (string.IsNullOrEmpty(baseUrl))
             baseUrl = "https://example.com";
         var version = string.IsNullOrWhiteSpace(LauncherVersion) ? "0.1" : LauncherVersion.Trim();
-        return $"{baseUrl}/Preferences/{Author}/{Channel}/Launcher/{version}.json";
+        return $"{baseUrl}/Preferences/{Author}/{NormalizeChannel(Channel)}/Launcher/{version}.json";
     }
 
     /// <summary>

@@ -103,6 +103,7 @@ public sealed class CgiClient
             throw new InvalidOperationException("未配置 Game/Cgi/Url");
 
         Exception? lastEx = null;
+        var refreshTried = false;
         foreach (var url in urlList)
         {
             ct.ThrowIfCancellationRequested();
@@ -125,15 +126,17 @@ public sealed class CgiClient
                     return new CgiResponse<TResp>(status, parsed, null);
                 }
 
-                // Only one refresh happens per call, because the retry passes authRetried. The
-                // refresh request itself is excluded, so an expired token during refresh cannot
-                // recurse. The retry starts again from the full URL list.
+                // Only one refresh happens per call, because the retry passes authRetried and a
+                // failed refresh or retry leaves the loop. The refresh request itself is excluded,
+                // so an expired token during refresh cannot recurse. The retry starts again from
+                // the full URL list.
                 if (status == 498 && allowAuthRetry && !authRetried &&
                     !string.IsNullOrWhiteSpace(accessToken) &&
                     cid != CID.CENTER_REQ_REFRESH_TOKEN &&
                     _coordinator is not null)
                 {
                     _log?.Info($"Cgi access token expired cid={(int)cid}, refreshing");
+                    refreshTried = true;
                     var refreshed = await _coordinator.TryRefreshAccessTokenAsync(ct).ConfigureAwait(false);
                     // An empty result from the coordinator means the refresh token can no longer
                     // be used.
@@ -170,11 +173,11 @@ public sealed class CgiClient
                 // session.
                 throw;
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!refreshTried)
             {
-                // Transport, parse and beforeSend failures move on to the next URL. A cancelled
-                // token is caught here too, but it is rethrown by the check at the next attempt,
-                // or as lastEx after the last URL.
+                // Transport, parse and beforeSend failures move on to the next URL, unless a refresh
+                // was tried: then they leave the call. A cancelled token is caught here too, but it
+                // is rethrown by the check at the next attempt, or as lastEx after the last URL.
                 lastEx = ex;
                 _log?.Warn($"Cgi request failed cid={(int)cid} url={url}: {ex.Message}");
             }

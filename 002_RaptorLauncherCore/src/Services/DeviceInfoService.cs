@@ -51,7 +51,7 @@ namespace Raptor.Launcher.Core.Services
             // A zero or missing size shows the name alone. The size comes from the first row with
             // a parseable value, which need not be the row that gave the name.
             var gpuMb = gpuRam > 0 ? (int)(gpuRam / 1024 / 1024) : 0;
-            var gpuSize = GetNominalMemorySize(gpuMb);
+            var gpuSize = gpuMb > 0 ? GetNominalMemorySize(gpuMb) : 0;
             var gpu = string.IsNullOrWhiteSpace(gpuName)
                 ? "Unknown GPU"
                 : gpuSize > 0 ? $"{gpuName.Trim()} ({gpuSize}G)" : gpuName.Trim();
@@ -140,12 +140,16 @@ namespace Raptor.Launcher.Core.Services
         private static string QueryWmiString(string wmiClass, string property)
         {
             using var searcher = new ManagementObjectSearcher($"SELECT {property} FROM {wmiClass}");
-            foreach (var obj in searcher.Get().Cast<ManagementObject>())
+            using var results = searcher.Get();
+            foreach (var obj in results.Cast<ManagementObject>())
             {
-                var value = obj[property]?.ToString();
-                if (!string.IsNullOrWhiteSpace(value))
+                using (obj)
                 {
-                    return value;
+                    var value = obj[property]?.ToString();
+                    if (!string.IsNullOrWhiteSpace(value))
+                    {
+                        return value;
+                    }
                 }
             }
 
@@ -155,13 +159,17 @@ namespace Raptor.Launcher.Core.Services
         private static int QueryWmiInt(string wmiClass, string property)
         {
             using var searcher = new ManagementObjectSearcher($"SELECT {property} FROM {wmiClass}");
-            foreach (var obj in searcher.Get().Cast<ManagementObject>())
+            using var results = searcher.Get();
+            foreach (var obj in results.Cast<ManagementObject>())
             {
-                // Values that are not integers are skipped. If no instance parses, the result is
-                // 0.
-                if (obj[property] != null && int.TryParse(obj[property].ToString(), out var n))
+                using (obj)
                 {
-                    return n;
+                    // Values that are not integers are skipped. If no instance parses, the result is
+                    // 0.
+                    if (obj[property] != null && int.TryParse(obj[property].ToString(), out var n))
+                    {
+                        return n;
+                    }
                 }
             }
 
@@ -171,11 +179,15 @@ namespace Raptor.Launcher.Core.Services
         private static long QueryWmiLong(string wmiClass, string property)
         {
             using var searcher = new ManagementObjectSearcher($"SELECT {property} FROM {wmiClass}");
-            foreach (var obj in searcher.Get().Cast<ManagementObject>())
+            using var results = searcher.Get();
+            foreach (var obj in results.Cast<ManagementObject>())
             {
-                if (obj[property] != null && long.TryParse(obj[property].ToString(), out var n))
+                using (obj)
                 {
-                    return n;
+                    if (obj[property] != null && long.TryParse(obj[property].ToString(), out var n))
+                    {
+                        return n;
+                    }
                 }
             }
 

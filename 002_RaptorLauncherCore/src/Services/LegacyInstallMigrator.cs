@@ -563,8 +563,8 @@ public sealed class LegacyInstallMigrator
             // ignore
         }
 
-        // As a fallback, the newest file in Local whose name is only digits and dots is used. The
-        // ordering is ordinal text, so "9.0" sorts above "10.0".
+        // As a fallback, the newest file in Local whose name is only digits and dots is used,
+        // compared as versions, so "10.0" sorts above "9.0".
         try
         {
             if (!Directory.Exists(_paths.GameLocalDir))
@@ -573,7 +573,7 @@ public sealed class LegacyInstallMigrator
             var marker = Directory.EnumerateFiles(_paths.GameLocalDir)
                 .Select(Path.GetFileName)
                 .Where(n => n is not null && n.Count(c => c == '.') >= 1 && n.All(c => char.IsDigit(c) || c == '.'))
-                .OrderByDescending(n => n!, StringComparer.OrdinalIgnoreCase)
+                .OrderByDescending(n => n!, Comparer<string>.Create(UpdateOrchestrator.CompareVersions))
                 .FirstOrDefault();
 
             if (!string.IsNullOrEmpty(marker))

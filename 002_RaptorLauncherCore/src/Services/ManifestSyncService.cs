@@ -130,6 +130,10 @@ public sealed class ManifestSyncService
             {
                 var relative = NormalizeRelative(entry.Path);
                 var localPath = Path.Combine(targetDirectory, relative.Replace('/', Path.DirectorySeparatorChar));
+                // A rooted path or ".." segments must not lead the file out of the target directory.
+                var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(targetDirectory)) + Path.DirectorySeparatorChar;
+                if (!Path.GetFullPath(localPath).StartsWith(root, StringComparison.Ordinal))
+                    throw LauncherErrorCatalog.Exception(LauncherErrorCode.DownloadFailed);
                 var url = BuildDownloadUrl(baseUrl, relative, entry, stage);
                 _log?.Info($"download start: {relative} size={entry.Size}");
                 await DownloadFileAsync(url, localPath, entry, stage, bytes =>
@@ -153,7 +157,7 @@ public sealed class ManifestSyncService
                 }, syncToken).ConfigureAwait(false);
                 _log?.Info($"download ok: {relative}");
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException || !syncToken.IsCancellationRequested)
             {
                 _log?.Error("download fail", ex);
                 _log?.Detail($"download fail path={NormalizeRelative(entry.Path)}");

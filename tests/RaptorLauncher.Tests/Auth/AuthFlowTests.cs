@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Text.Json;
 using Raptor.Launcher.Core;
 using Raptor.Launcher.Core.Gen.Proto;
@@ -77,6 +79,8 @@ public sealed class AuthFlowTests : IAsyncLifetime
     public async Task Register_then_login_and_a_new_app_starts_signed_in()
     {
         var app = NewApp();
+        var signedInWhenTold = new List<bool>();
+        app.Auth.SessionEstablished += () => signedInWhenTold.Add(app.Auth.IsLoggedIn);
         Assert.True((await app.Auth.GetRegisterPolicyAsync()).RequiresSms);
         var (account, _) = await RegisterAsync(app);
         app.Auth.Logout();
@@ -85,6 +89,7 @@ public sealed class AuthFlowTests : IAsyncLifetime
         var login = await app.Auth.LoginAsync(new LoginRequest { Account = account, Password = Password, RememberAccount = true });
 
         Assert.True(login.Success, login.Message);
+        Assert.Equal([true, true], signedInWhenTold);
         var second = NewApp();
         Assert.True(second.Auth.IsLoggedIn);
         Assert.Equal(account, second.Auth.CurrentSession!.Account);
@@ -122,6 +127,35 @@ public sealed class AuthFlowTests : IAsyncLifetime
         Assert.Equal(code, result.ResultCode);
         Assert.Equal(AuthErrorCatalog.Format(code), result.Message);
         Assert.False(app.Auth.IsLoggedIn);
+    }
+
+    [Fact]
+    public async Task A_reset_answered_with_an_error_status_and_no_body_fails()
+    {
+        var cgi = new CgiClient(new HttpClient(new CgiClientTests.FakeCgiHandler(_ => (403, null))));
+        cgi.SetUrls(["http://127.0.0.1:1/cgi"]);
+
+        var result = await new ForgotPasswordService(cgi).ResetAsync(new ForgotPasswordRequest
+        {
+            Account = "player1", VerifyCode = "123456", Password = Password, ConfirmPassword = Password,
+        });
+
+        Assert.False(result.Success);
+    }
+
+    [Fact]
+    public async Task A_cgi_timeout_reads_as_a_server_fault_not_a_cancel()
+    {
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        var cgi = new CgiClient(new HttpClient { Timeout = TimeSpan.FromMilliseconds(200) });
+        cgi.SetUrls([$"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}/cgi"]);
+
+        var ex = await Assert.ThrowsAnyAsync<OperationCanceledException>(() => cgi.PostEmptyAsync(CID.CENTER_REQ_ANNUNCIATE, Cpb_Common.Parser));
+        silent.Stop();
+
+        Assert.Equal(AuthErrorCatalog.ServerAbnormalMessage, AuthErrorCatalog.FormatException(ex));
+        Assert.Equal("操作已取消", AuthErrorCatalog.FormatException(new OperationCanceledException(new CancellationToken(true))));
     }
 
     [Fact]

@@ -92,6 +92,20 @@ public sealed class UpdateFlowTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task ManifestPathLeavingTheTarget_IsRefusedAndNotWritten()
+    {
+        File.WriteAllText(Path.Combine(StorageDir, "escape.txt"), "x");
+        var manifest = new FileManifest { Files = [new ManifestEntry { Path = "../escape.txt", Size = 1 }] };
+        var sync = new ManifestSyncService(_http, retryBackoffMs: 0);
+
+        var ex = await Assert.ThrowsAsync<AggregateException>(() =>
+            sync.SyncAsync(_server.StorageUrl + "/pkg", _paths.GameDir, manifest, null, UpdateStage.Game, default));
+
+        Assert.Equal((int)LauncherErrorCode.DownloadFailed, Assert.Single(ex.InnerExceptions).Data["LauncherErrorCode"]);
+        Assert.False(File.Exists(Path.Combine(_paths.GameDir, "..", "escape.txt")));
+    }
+
+    [Fact]
     public async Task MissingManifest_GivesCatalogHttpText()
     {
         File.Delete(Path.Combine(GameBase, "Manifest.json"));

@@ -132,8 +132,8 @@ public static class AuthErrorCatalog
         }
 
         // Cancellation is checked before the transport walk, so a user cancel never reads as a
-        // server fault.
-        if (ex is OperationCanceledException)
+        // server fault; an HttpClient timeout is not a user cancel.
+        if (ex is OperationCanceledException && !IsTimeout(ex))
             return "操作已取消";
 
         // Transport failures anywhere in the inner-exception chain win over an
@@ -172,12 +172,18 @@ public static class AuthErrorCatalog
         {
             if (e is HttpRequestException or System.Net.Sockets.SocketException or IOException or TimeoutException)
                 return true;
-            // A TaskCanceledException whose token was not cancelled is taken as an HttpClient
-            // timeout, not a user cancel.
-            if (e is TaskCanceledException tce && !tce.CancellationToken.IsCancellationRequested)
+            if (IsTimeout(e))
                 return true;
         }
 
         return false;
     }
+
+    /// <summary>
+    /// A TaskCanceledException whose token was not cancelled, or that wraps a TimeoutException as
+    /// HttpClient throws it, is taken as an HttpClient timeout, not a user cancel.
+    /// </summary>
+    private static bool IsTimeout(Exception e) =>
+        e is TaskCanceledException tce
+        && (!tce.CancellationToken.IsCancellationRequested || tce.InnerException is TimeoutException);
 }

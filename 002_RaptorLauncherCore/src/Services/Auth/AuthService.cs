@@ -88,10 +88,12 @@ public sealed class AuthService : ICgiTokenCoordinator
         }
     }
 
-    /// <summary>登录成功或会话建立：撤销残留的 pendingLogout。</summary>
-    private void OnSessionEstablished()
+    /// <summary>登录成功或会话建立：撤销残留的 pendingLogout，再保存新会话（若有），最后通知订阅者。</summary>
+    private void OnSessionEstablished(AuthSession? session = null)
     {
         GameAuthLogoutBridge.ClearPendingLogout(_store.LocalDirectory);
+        if (session != null)
+            _store.SetCurrent(session);
 
         SessionEstablished?.Invoke();
     }
@@ -125,10 +127,9 @@ public sealed class AuthService : ICgiTokenCoordinator
         var result = await _login.LoginAsync(request, ct).ConfigureAwait(false);
         if (result.Success && result.Session != null)
         {
-            // Runs before the session is stored, so the pending logout is cleared before anything
-            // can see the new session.
-            OnSessionEstablished();
-            _store.SetCurrent(result.Session);
+            // The pending logout is cleared before the session is stored, so nothing can see the
+            // new session with a stale logout; listeners are told once it is stored.
+            OnSessionEstablished(result.Session);
             // Unticking "remember" wipes every saved account and auto-login eligibility, not just
             // this account's.
             if (request.RememberAccount)
@@ -157,8 +158,7 @@ public sealed class AuthService : ICgiTokenCoordinator
         var result = await _register.RegisterAsync(request, ct).ConfigureAwait(false);
         if (result.Success && result.Session != null)
         {
-            OnSessionEstablished();
-            _store.SetCurrent(result.Session);
+            OnSessionEstablished(result.Session);
             _store.RememberAccount(request.Account, request.Password);
             _store.MarkAutoLoginEligible(request.Account);
             StartTokenMaintenance();
@@ -286,8 +286,7 @@ public sealed class AuthService : ICgiTokenCoordinator
         var result = await _weChat.LoginWithWeChatTokenAsync(wxToken, ct).ConfigureAwait(false);
         if (result.Success && result.Session != null)
         {
-            OnSessionEstablished();
-            _store.SetCurrent(result.Session);
+            OnSessionEstablished(result.Session);
             // WeChat sign-in has no password to save, so auto-login eligibility is cleared.
             _store.ClearAutoLoginEligible();
             StartTokenMaintenance();

@@ -28,11 +28,11 @@ public sealed class ForgotPasswordService
             req,
             Cpb_ForgetThePasswordResp.Parser,
             ct: ct).ConfigureAwait(false);
-        // HttpStatus is not checked, only Result.
-        var msg = resp.Body.Result == 0 ? "密码已重置" : AuthErrorCatalog.Format(resp.Body.Result);
+        var ok = resp.HttpStatus == 200 && resp.Body.Result == 0;
+        var msg = ok ? "密码已重置" : AuthErrorCatalog.Format(resp.Body.Result);
         return new AuthResult
         {
-            Success = resp.Body.Result == 0,
+            Success = ok,
             ResultCode = resp.Body.Result,
             Message = msg,
         };

@@ -33,11 +33,11 @@ public sealed class SmsService
             req,
             GM_Phone_SendMsgResp.Parser,
             ct: ct).ConfigureAwait(false);
-        // Only the body Result is checked here, not HttpStatus, unlike the token-based services.
-        var msg = resp.Body.Result == 0 ? "验证码已发送" : AuthErrorCatalog.Format(resp.Body.Result);
+        var ok = resp.HttpStatus == 200 && resp.Body.Result == 0;
+        var msg = ok ? "验证码已发送" : AuthErrorCatalog.Format(resp.Body.Result);
         return new AuthResult
         {
-            Success = resp.Body.Result == 0,
+            Success = ok,
             ResultCode = resp.Body.Result,
             Message = msg,
         };
@@ -58,10 +58,11 @@ public sealed class SmsService
             req,
             GM_Phone_SendMsgResp.Parser,
             ct: ct).ConfigureAwait(false);
-        var msg = resp.Body.Result == 0 ? "验证码已发送" : AuthErrorCatalog.Format(resp.Body.Result);
+        var ok = resp.HttpStatus == 200 && resp.Body.Result == 0;
+        var msg = ok ? "验证码已发送" : AuthErrorCatalog.Format(resp.Body.Result);
         return new AuthResult
         {
-            Success = resp.Body.Result == 0,
+            Success = ok,
             ResultCode = resp.Body.Result,
             Message = msg,
         };
@@ -83,10 +84,11 @@ public sealed class SmsService
             req,
             GM_Phone_SendMsgResp.Parser,
             ct: ct).ConfigureAwait(false);
-        var msg = resp.Body.Result == 0 ? "验证码已发送" : AuthErrorCatalog.Format(resp.Body.Result);
+        var ok = resp.HttpStatus == 200 && resp.Body.Result == 0;
+        var msg = ok ? "验证码已发送" : AuthErrorCatalog.Format(resp.Body.Result);
         return new AuthResult
         {
-            Success = resp.Body.Result == 0,
+            Success = ok,
             ResultCode = resp.Body.Result,
             Message = msg,
         };

@@ -264,7 +264,15 @@ namespace Raptor.Launcher
                     await Dispatcher.InvokeAsync(async () =>
                     {
                         var cmsTask = FetchCmsContentAsync();
-                        await RunLegacyMigrationAsync();
+                        try
+                        {
+                            await RunLegacyMigrationAsync();
+                        }
+                        catch (Exception ex)
+                        {
+                            // A failed migration must not skip the protocol action or the welcome status.
+                            _app.Log.Error("UI.LegacyMigration failed", ex);
+                        }
                         var protocolAction = (Application.Current as App)?.ConsumePendingAction();
                         if (protocolAction != null)
                         {
@@ -2115,7 +2123,10 @@ namespace Raptor.Launcher
                 _app.Log.Step("UI.StopGame");
                 var progress = new Progress<UpdateProgress>(PostProgress);
                 await _app.GameProcess.CloseOrKillGameAsync(exePath, progress, _cts.Token).ConfigureAwait(true);
-                PostGameRunning(false);
+                // The exit goes through the running-state transition, so token upkeep restarts and a
+                // pending game logout is handled.
+                _busy = false;
+                RefreshGameRunningState(forceStatusOnExit: true);
                 PostReadyKeepProgress(LauncherStatusCatalog.Format(LauncherStatusCode.UpToDateCanPlay));
             }
             catch (Exception ex)

@@ -38,7 +38,7 @@ public sealed class RemoteLauncherConfig
     public string? GameLatestVersion { get; set; }
 
     [JsonPropertyName("Updater/LatestVersion")]
-    public string? LatestVersion { get; set; }
+    public string? UpdaterLatestVersion { get; set; }
 
     [JsonPropertyName("Game/Host")]
     public string? GameHost { get; set; }
@@ -76,9 +76,9 @@ public sealed class RemoteLauncherConfig
             return GameVersion.Trim();
         if (!string.IsNullOrWhiteSpace(GameLatestVersion))
             return GameLatestVersion.Trim();
-        if (!string.IsNullOrWhiteSpace(LatestVersion))
+        if (!string.IsNullOrWhiteSpace(UpdaterLatestVersion))
         {
-            var parts = LatestVersion.Split('.');
+            var parts = UpdaterLatestVersion.Split('.');
             if (parts.Length >= 2)
                 return $"{parts[0]}.{parts[1]}";
         }

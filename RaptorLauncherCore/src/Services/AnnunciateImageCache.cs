@@ -13,7 +13,7 @@ namespace Raptor.Launcher.Core.Services;
 
 /// <summary>
 /// 将公告轮播中的 OSS 图片下载到 <c>launcher/local/AnnunciateImages/</c>，并改写为 WebView 虚拟域
-/// <c>https://news.cache/&lt;文件名&gt;</c>，避免 OSS CORS 在 Tauri 自定义协议下触发预检失败。
+/// <c>https://news.cache/&lt;文件名&gt;</c>，避免 OSS CORS 在 WebView2 虚拟域下触发预检失败。
 /// 已落盘文件直接复用；磁盘上删除本次轮播不再引用的图片文件。
 /// </summary>
 public sealed class AnnunciateImageCache

@@ -136,7 +136,7 @@ public sealed class AnnunciateNewsService
     public static NewsItem MapItem(Cpb_AnnunciateInfo info)
     {
         var id = info.AnnunciateID;
-        var ver = info.UpdateTime;
+        var updateTime = info.UpdateTime;
         var image = info.HasImageUrl ? info.ImageUrl?.Trim() : null;
         var link = info.HasLinkUrl ? info.LinkUrl?.Trim() : null;
         var slides = ParseAdSlides(image, link);
@@ -150,11 +150,11 @@ public sealed class AnnunciateNewsService
 
         return new NewsItem
         {
-            Id = $"{id}_{ver}",
+            Id = $"{id}_{updateTime}",
             Kind = NormalizeKind(info.HasKind ? info.Kind : 0),
             Title = info.Title ?? "",
             Body = info.Content ?? "",
-            Date = FormatUpdateDate(ver),
+            Date = FormatUpdateDate(updateTime),
             Image = string.IsNullOrWhiteSpace(image) ? null : image,
             Link = string.IsNullOrWhiteSpace(link) ? null : link,
         };
@@ -186,26 +186,26 @@ public sealed class AnnunciateNewsService
                 if (doc.RootElement.ValueKind == JsonValueKind.Array)
                 {
                     var idx = 0;
-                    foreach (var path in doc.RootElement.EnumerateArray())
+                    foreach (var element in doc.RootElement.EnumerateArray())
                     {
-                        if (path.ValueKind == JsonValueKind.String)
+                        if (element.ValueKind == JsonValueKind.String)
                         {
-                            var p = path.GetString()?.Trim();
+                            var p = element.GetString()?.Trim();
                             if (!string.IsNullOrWhiteSpace(p))
                                 slides.Add(new AdSlide(p, idx == 0 ? linkBase : ""));
                         }
-                        else if (path.ValueKind == JsonValueKind.Object)
+                        else if (element.ValueKind == JsonValueKind.Object)
                         {
                             // 兼容旧条目：对象形式 { path, link }
-                            string? p = path.TryGetProperty("path", out var pe) ? pe.GetString() : null;
+                            string? p = element.TryGetProperty("path", out var pe) ? pe.GetString() : null;
                             // Lower-case keys win; the capitalised form is read only when the
                             // lower-case one is absent or blank.
-                            if (string.IsNullOrWhiteSpace(p) && path.TryGetProperty("Path", out var pE))
+                            if (string.IsNullOrWhiteSpace(p) && element.TryGetProperty("Path", out var pE))
                                 p = pE.GetString();
-                            string? l = path.TryGetProperty("link", out var le) ? le.GetString() : null;
+                            string? l = element.TryGetProperty("link", out var le) ? le.GetString() : null;
                             // Unlike path, a present but empty lower-case link is kept and blocks
                             // the capitalised fallback.
-                            if (l is null && path.TryGetProperty("Link", out var lE))
+                            if (l is null && element.TryGetProperty("Link", out var lE))
                                 l = lE.GetString();
                             p = p?.Trim();
                             if (!string.IsNullOrWhiteSpace(p))

@@ -122,7 +122,7 @@ public sealed class CgiClient
                 {
                     lock (_urlLock) _activeUrl = url;
                     // An empty body parses to the message's default instance rather than failing.
-                    var parsed = payload.Length > 0 ? responseParser.ParseFrom(payload) : responseParser.ParseFrom(Array.Empty<byte>());
+                    var parsed = responseParser.ParseFrom(payload);
                     return new CgiResponse<TResp>(status, parsed, null);
                 }
 
@@ -164,8 +164,8 @@ public sealed class CgiClient
                         CgiAuthMessages.ForReason(CgiSessionInvalidReason.BlackHole));
                 }
 
-                var err = payload.Length > 0 ? responseParser.ParseFrom(payload) : responseParser.ParseFrom(Array.Empty<byte>());
-                return new CgiResponse<TResp>(status, err, $"HTTP {status}");
+                var errorBody = responseParser.ParseFrom(payload);
+                return new CgiResponse<TResp>(status, errorBody, $"HTTP {status}");
             }
             catch (CgiSessionInvalidatedException)
             {

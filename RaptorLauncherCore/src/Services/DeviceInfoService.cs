@@ -56,8 +56,8 @@ namespace Raptor.Launcher.Core.Services
                 ? "Unknown GPU"
                 : gpuSize > 0 ? $"{gpuName.Trim()} ({gpuSize}G)" : gpuName.Trim();
 
-            var totalMemMb = QueryWmiLong("Win32_ComputerSystem", "TotalPhysicalMemory");
-            var memMb = totalMemMb > 0 ? (int)(totalMemMb / 1024 / 1024) : 0;
+            var totalMemBytes = QueryWmiLong("Win32_ComputerSystem", "TotalPhysicalMemory");
+            var memMb = totalMemBytes > 0 ? (int)(totalMemBytes / 1024 / 1024) : 0;
             // Rounded to a marketed size; 16264 MB is about 15.9 GB and shows as "16G". A failed
             // query gives 0 MB, which shows as "8G".
             var memSize = GetNominalMemorySize(memMb);

@@ -55,12 +55,11 @@ public sealed class ManifestSyncService
         CancellationToken ct,
         IReadOnlyList<string>? preserveRelativePrefixes = null)
     {
-        var syncToken = ct;
         baseUrl = baseUrl.TrimEnd('/');
         Directory.CreateDirectory(targetDirectory);
         _log?.Step("ManifestSync.Begin", $"stage={stage} base={baseUrl} target={targetDirectory} remoteFiles={remote.Files.Count}");
 
-        var outdated = CollectOutdatedEntries(targetDirectory, remote, stage, syncToken, progress, stage);
+        var outdated = CollectOutdatedEntries(targetDirectory, remote, stage, ct, progress, stage);
 
         long totalBytes = 0;
         foreach (var entry in outdated)
@@ -125,7 +124,7 @@ public sealed class ManifestSyncService
 
         async Task DownloadEntryAsync(ManifestEntry entry)
         {
-            await gate.WaitAsync(syncToken).ConfigureAwait(false);
+            await gate.WaitAsync(ct).ConfigureAwait(false);
             try
             {
                 var relative = NormalizeRelative(entry.Path);
@@ -138,7 +137,7 @@ public sealed class ManifestSyncService
                 _log?.Info($"download start: {relative} size={entry.Size}");
                 await DownloadFileAsync(url, localPath, entry, stage, bytes =>
                 {
-                    var done = (long)Interlocked.Add(ref completed, bytes);
+                    var done = Interlocked.Add(ref completed, bytes);
                     var elapsedSec = Math.Max(0.001, sw.Elapsed.TotalSeconds);
                     var percent = totalBytes > 0 ? Math.Min(99.9, done * 100.0 / totalBytes) : 0;
                     progress?.Report(new UpdateProgress
@@ -154,10 +153,10 @@ public sealed class ManifestSyncService
                                 ? LauncherStatusCatalog.Format(LauncherStatusCode.DownloadingPatchResources)
                                 : LauncherStatusCatalog.Format(LauncherStatusCode.SyncDownloadingFile)
                     });
-                }, syncToken).ConfigureAwait(false);
+                }, ct).ConfigureAwait(false);
                 _log?.Info($"download ok: {relative}");
             }
-            catch (Exception ex) when (ex is not OperationCanceledException || !syncToken.IsCancellationRequested)
+            catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
             {
                 _log?.Error("download fail", ex);
                 _log?.Detail($"download fail path={NormalizeRelative(entry.Path)}");
@@ -182,7 +181,7 @@ public sealed class ManifestSyncService
             await File.WriteAllTextAsync(
                 Path.Combine(targetDirectory, "Manifest.db"),
                 FormatXAssetManifestDb(remote),
-                syncToken).ConfigureAwait(false);
+                ct).ConfigureAwait(false);
 
             var manifestPath = Path.Combine(targetDirectory, "Manifest.json");
             if (File.Exists(manifestPath))
@@ -195,7 +194,7 @@ public sealed class ManifestSyncService
             await File.WriteAllTextAsync(
                 Path.Combine(targetDirectory, "Manifest.json"),
                 JsonSerializer.Serialize(remote, new JsonSerializerOptions { WriteIndented = true }),
-                syncToken).ConfigureAwait(false);
+                ct).ConfigureAwait(false);
         }
 
         _log?.Step("ManifestSync.Done",
@@ -489,8 +488,8 @@ public sealed class ManifestSyncService
             var manifestPath = Path.Combine(targetDirectory, "Manifest.json");
             if (!File.Exists(manifestPath))
                 return null;
-            var remote = JsonSerializer.Deserialize<FileManifest>(File.ReadAllBytes(manifestPath));
-            return remote is null ? null : ToIndex(remote);
+            var localManifest = JsonSerializer.Deserialize<FileManifest>(File.ReadAllBytes(manifestPath));
+            return localManifest is null ? null : ToIndex(localManifest);
         }
         catch
         {

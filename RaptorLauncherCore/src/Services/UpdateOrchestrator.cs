@@ -62,8 +62,8 @@ public sealed class UpdateOrchestrator
             return false;
 
         _auth?.ApplyCgiUrls(_settings, config);
-        var session = _auth?.CurrentSession?.Token;
-        var news = await _annunciateNews.TryFetchLauncherNewsAsync(session, ct).ConfigureAwait(false);
+        var accessToken = _auth?.CurrentSession?.Token;
+        var news = await _annunciateNews.TryFetchLauncherNewsAsync(accessToken, ct).ConfigureAwait(false);
         if (news == null)
             return false;
 
@@ -457,14 +457,14 @@ public sealed class UpdateOrchestrator
             {
                 gameManifest = await ConfigService.FetchManifestAsync(_http, gameManifestUrl, ct, "游戏清单").ConfigureAwait(false);
             }
-            catch (Exception ex1)
+            catch (Exception ex)
             {
-                _log?.Error("Update.GameManifest failed", ex1);
+                _log?.Error("Update.GameManifest failed", ex);
                 progress?.Report(new UpdateProgress
                 {
                     Stage = UpdateStage.Error,
                     Text = LauncherStatusCatalog.Format(LauncherStatusCode.FetchGameManifestFailed),
-                    Error = FormatError(ex1),
+                    Error = FormatError(ex),
                     LocalGameVersion = check.LocalGameVersion,
                     RemoteGameVersion = gameVersion,
                     LocalPatchVersion = check.LocalPatchVersion,
@@ -520,14 +520,14 @@ public sealed class UpdateOrchestrator
                     .ConfigureAwait(false);
                 _log?.Info($"patch manifest(db) files={patchManifest.Files.Count}");
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                _log?.Error("Update.PatchManifest failed", ex2);
+                _log?.Error("Update.PatchManifest failed", ex);
                 progress?.Report(new UpdateProgress
                 {
                     Stage = UpdateStage.Error,
                     Text = LauncherStatusCatalog.Format(LauncherStatusCode.FetchPatchManifestFailed),
-                    Error = FormatError(ex2),
+                    Error = FormatError(ex),
                     LocalGameVersion = check.LocalGameVersion,
                     RemoteGameVersion = gameVersion,
                     LocalPatchVersion = check.LocalPatchVersion,

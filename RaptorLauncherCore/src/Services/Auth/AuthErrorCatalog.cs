@@ -20,9 +20,9 @@ public static class AuthErrorCatalog
     /// Maps a server result code to a message. Code 0 means success, and unknown codes (87 has no
     /// entry, nor do negatives) become "错误状态(n)", so the number still reaches the user.
     /// </summary>
-    public static string Format(int loginCode)
+    public static string Format(int resultCode)
     {
-        return loginCode switch
+        return resultCode switch
         {
             0 => "成功",
             1 => "失败",
@@ -113,7 +113,7 @@ public static class AuthErrorCatalog
             86 => "转服中,该服禁止进入",
             88 => "该手机号不可用",
             89 => "该身份证号不可用",
-            _ => $"错误状态({loginCode})",
+            _ => $"错误状态({resultCode})",
         };
     }
 

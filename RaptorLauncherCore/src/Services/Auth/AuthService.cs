@@ -144,7 +144,7 @@ public sealed class AuthService : ICgiTokenCoordinator
             }
 
             StartTokenMaintenance();
-            _log?.Info($"Auth login ok");
+            _log?.Info("Auth login ok");
         }
 
         return result;
@@ -162,7 +162,7 @@ public sealed class AuthService : ICgiTokenCoordinator
             _store.RememberAccount(request.Account, request.Password);
             _store.MarkAutoLoginEligible(request.Account);
             StartTokenMaintenance();
-            _log?.Info($"Auth register ok");
+            _log?.Info("Auth register ok");
         }
 
         return result;
@@ -290,7 +290,7 @@ public sealed class AuthService : ICgiTokenCoordinator
             // WeChat sign-in has no password to save, so auto-login eligibility is cleared.
             _store.ClearAutoLoginEligible();
             StartTokenMaintenance();
-            _log?.Info($"Auth wx login ok");
+            _log?.Info("Auth wx login ok");
         }
         return result;
     }
@@ -346,7 +346,7 @@ public sealed class AuthService : ICgiTokenCoordinator
         {
             session.NeedNppa = 0;
             _store.SetCurrent(session);
-            _log?.Info($"Auth real-name verified");
+            _log?.Info("Auth real-name verified");
         }
 
         return result;

@@ -26,17 +26,14 @@ public sealed class RealNameService
         };
 
         // The access token is passed so the server ties the check to the current account.
-        var op = await _cgi.PostAsync(
+        var resp = await _cgi.PostAsync(
             CID.CENTER_REQ_REALNAME_ANNUNCIATE,
             req,
             Cpb_RealNameAnnunciateResp.Parser,
             accessToken,
-            ct,
-            true,
-            null).ConfigureAwait(false);
+            ct).ConfigureAwait(false);
 
-        var resp = op.Body;
-        var code = resp.Result;
+        var code = resp.Body.Result;
         // 0 成功；30 表示已通过实名验证（客户端视为可继续）
         if (code == 0 || code == 30)
         {

@@ -20,40 +20,39 @@ public sealed class RefreshTokenService
         }
 
         var req = new Cpb_RefreshTokenReq { RefreshToken = refreshToken };
-        var op = await _cgi.PostAsync(
+        var resp = await _cgi.PostAsync(
             CID.CENTER_REQ_REFRESH_TOKEN,
             req,
             Cpb_RefreshTokenResp.Parser,
             null,
             ct,
-            false,
-            null).ConfigureAwait(false);
+            allowAuthRetry: false).ConfigureAwait(false);
 
         // Success needs both HTTP 200 and result 0; any other status falls through to the failure
         // branch using whatever result the body carries.
-        if (op.HttpStatus == 200 && op.Body.Result == 0)
+        if (resp.HttpStatus == 200 && resp.Body.Result == 0)
         {
-            var newToken = op.Body.AccessToken ?? "";
+            var newToken = resp.Body.AccessToken ?? "";
             // A zero result with an empty token is still treated as failure so callers never store
             // a blank token.
             if (string.IsNullOrWhiteSpace(newToken))
             {
-                return new RefreshTokenResult { Success = false, ResultCode = op.Body.Result, Message = "刷新 token 失败" };
+                return new RefreshTokenResult { Success = false, ResultCode = resp.Body.Result, Message = "刷新 token 失败" };
             }
 
             return new RefreshTokenResult
             {
                 Success = true,
                 AccessToken = newToken,
-                ResultCode = op.Body.Result
+                ResultCode = resp.Body.Result
             };
         }
 
         return new RefreshTokenResult
         {
             Success = false,
-            ResultCode = op.Body.Result,
-            Message = AuthErrorCatalog.Format(op.Body.Result)
+            ResultCode = resp.Body.Result,
+            Message = AuthErrorCatalog.Format(resp.Body.Result)
         };
     }
 }

@@ -24,9 +24,9 @@ public partial class App
 
     public ProtocolAction? ConsumePendingAction()
     {
-        var a = _pendingAction;
+        var pending = _pendingAction;
         _pendingAction = null;
-        return a;
+        return pending;
     }
 
     public void EnqueueAction(ProtocolAction action)
@@ -68,7 +68,7 @@ public partial class App
         SingleInstance.StartServer(_channel, args =>
         {
             // Arguments that fail to parse still reach the window, as an "update" action.
-            var act = ProtocolAction.Parse(args) ?? new ProtocolAction("update", false, null, null, null, null);
+            var act = ProtocolAction.Parse(args) ?? new ProtocolAction("update", false);
             // wx-auth / token-sync / session-sync 不拉起主窗口
             var silentToken = string.Equals(act.Name, "wx-auth", StringComparison.OrdinalIgnoreCase)
                 || string.Equals(act.Name, "token-sync", StringComparison.OrdinalIgnoreCase)

@@ -7,8 +7,8 @@ namespace Raptor.Launcher;
 /// <summary>启动器侧：游戏会话同步文件。</summary>
 internal static class GameSessionSyncClient
 {
-    public const string RequestFileName = "auth.session-request";
-    public const string GameSessionFileName = "auth.game-session";
+    public const string RequestFileName = GameSessionFileSync.RequestFileName;
+    public const string GameSessionFileName = GameSessionFileSync.GameSessionFileName;
 
     /// <summary>
     /// Each method forwards unchanged to GameSessionFileSync with the caller's launcherLocalDir, so

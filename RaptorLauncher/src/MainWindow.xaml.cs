@@ -27,7 +27,7 @@ namespace Raptor.Launcher
     public partial class MainWindow : Window
     {
         private const string HomeVirtualHost = "launcher.app";
-        private const string NewsImageVirtualHost = "news.cache";
+        private const string NewsImageVirtualHost = AnnunciateImageCache.VirtualHost;
         private const string HomeNavigateUrl = "https://launcher.app/index.html";
 
         private static readonly JsonSerializerOptions JsonOptions = new()
@@ -536,9 +536,9 @@ namespace Raptor.Launcher
 
         private Task HandleWxAuthAsync(ProtocolAction action)
         {
-            var hasToken = string.IsNullOrEmpty(action.WxToken) ? "(empty)" : "(set)";
+            var tokenState = string.IsNullOrEmpty(action.WxToken) ? "(empty)" : "(set)";
             var scene = string.IsNullOrEmpty(action.WxScene) ? "register" : action.WxScene;
-            _app.Log.Info("UI.WxAuth open login panel token=" + hasToken + " scene=" + scene);
+            _app.Log.Info("UI.WxAuth open login panel token=" + tokenState + " scene=" + scene);
             PostAuthMessage(new
             {
                 type = "openLoginPanel",
@@ -796,7 +796,7 @@ namespace Raptor.Launcher
                 HomeVirtualHost,
                 homeDir,
                 CoreWebView2HostResourceAccessKind.Allow);
-            _app.Log.Info(string.Concat("home virtual host: https://", HomeVirtualHost, "/index.html -> ", homeDir));
+            _app.Log.Info($"home virtual host: https://{HomeVirtualHost}/index.html -> {homeDir}");
 
             var announceImageDir = _app.AnnunciateImages.CacheDirectory;
             Directory.CreateDirectory(announceImageDir);
@@ -804,8 +804,7 @@ namespace Raptor.Launcher
                 NewsImageVirtualHost,
                 announceImageDir,
                 CoreWebView2HostResourceAccessKind.Allow);
-            _app.Log.Info(string.Concat(
-                "news image virtual host: https://", NewsImageVirtualHost, "/ -> ", announceImageDir));
+            _app.Log.Info($"news image virtual host: https://{NewsImageVirtualHost}/ -> {announceImageDir}");
         }
 
         private void OnNavigationStarting(object? sender, CoreWebView2NavigationStartingEventArgs e)
@@ -1110,8 +1109,7 @@ namespace Raptor.Launcher
             try
             {
                 using var doc = JsonDocument.Parse(raw);
-                var r = doc.RootElement;
-                root = r.Clone();
+                root = doc.RootElement.Clone();
                 hasRoot = true;
                 command = root.TryGetProperty("command", out var cmd) ? cmd.GetString() ?? raw : raw.Trim('"');
                 if (root.TryGetProperty("url", out var urlEl))
@@ -1476,8 +1474,8 @@ namespace Raptor.Launcher
 
             _nextSessionRestoreAttemptUtc = now.AddSeconds(2);
             _sessionRestoreAttempts++;
-            var ipcOk = GameSessionSyncClient.TryRequestSession(_app.Paths.LauncherLocalDir, _app.Log);
-            _app.Log.Info($"UI session-request attempt#{_sessionRestoreAttempts} ok={ipcOk}");
+            var requestWritten = GameSessionSyncClient.TryRequestSession(_app.Paths.LauncherLocalDir, _app.Log);
+            _app.Log.Info($"UI session-request attempt#{_sessionRestoreAttempts} ok={requestWritten}");
         }
 
         private async Task TryAutoLoginAfterGameExitAsync()

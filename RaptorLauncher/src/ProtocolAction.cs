@@ -109,9 +109,8 @@ public readonly record struct ProtocolAction(
                 {
                     // 协议形式 "raptor://signature=xxx" 下签名落在 host 中，
                     // 直接从 Host 字符串取 "signature=" 之后的部分。
-                    var hostValue = u.Host;
                     const int prefixLen = 10; // "signature=".Length
-                    signature = Uri.UnescapeDataString(hostValue[prefixLen..]);
+                    signature = Uri.UnescapeDataString(host[prefixLen..]);
                     // The signature-in-host form implies "update" only when no earlier argument
                     // already set an action.
                     if (action is null) action = "update";

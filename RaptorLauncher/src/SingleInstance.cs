@@ -1,5 +1,5 @@
 using System;
-using System.Diagnostics; // 补充：Process.GetProcessesByName
+using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
 using System.Runtime.InteropServices;
@@ -16,7 +16,7 @@ namespace Raptor.Launcher;
 /// 系统级单实例协调：
 ///   1. 用命名互斥体确保只有一个启动器进程；
 ///   2. 重复启动时把拉起参数转发给已运行实例（命名管道），由它结合 autoLaunch 决定弹窗或直接拉起游戏，
-///      而不是把"拉起"决策留给心跳-失败-看门狗-重连这条慢路径（现状约 40~120s 才有反应，见根因报告）。
+///      而不是把"拉起"决策留给心跳-失败-看门狗-重连这条慢路径（现状约 40~120s 才有反应）。
 /// </summary>
 internal static class SingleInstance
 {
